@@ -114,7 +114,7 @@ public class ControlBanner : Window
         var sendFile = new Button { Content = "Send file", Style = Ui.S("Btn"), MinHeight = 36, Margin = new Thickness(0, 0, 8, 0) };
         var call = new Button { Content = "Video call", Style = Ui.S("Btn"), MinHeight = 36, Margin = new Thickness(0, 0, 8, 0) };
         // Opens a CallWindow tied to this same session.
-        call.Click += (_, _) => CallWindow.Start(Session, viewOnly: true);
+        call.Click += (_, _) => CallWindow.Start(Session, video: true);
         var end = new Button { Content = "Stop", Style = Ui.S("Danger"), MinHeight = 36 };
         end.Click += (_, _) => Session.End("stopped");
 

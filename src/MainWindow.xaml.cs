@@ -67,7 +67,7 @@ public partial class MainWindow : Window
         using var gen = new QRCodeGenerator();
         using var data = gen.CreateQrCode(link, QRCodeGenerator.ECCLevel.M);
         // Uses 8 pixels per module, with the two byte arrays as the dark and light colours.
-        var png = new PngByteQRCode(data).GetGraphic(8, new byte[] { 11, 18, 32, 255 }, new byte[] { 255, 255, 255, 255 }, square: true);
+        var png = new PngByteQRCode(data).GetGraphic(8, new byte[] { 11, 18, 32, 255 }, new byte[] { 255, 255, 255, 255 });
         var bmp = new System.Windows.Media.Imaging.BitmapImage();
         using (var ms = new MemoryStream(png))
         {
