@@ -208,8 +208,9 @@ public sealed class HostService
         }
         var session = new HostSession(this, sid, Json.Str(m, "name"), viewOnly);
         lock (sessions) sessions.Add(session);
-        _ = Send(JsonSerializer.Serialize(new { t = "accept", sid, name = Id.FriendlyName }));
+        // The session's windows are joined before the viewer hears that it is in.
         SessionStarted?.Invoke(session);
+        _ = Send(JsonSerializer.Serialize(new { t = "accept", sid, name = Id.FriendlyName }));
         Changed?.Invoke();
     }
 }
