@@ -219,7 +219,7 @@ public class HostServiceTests(RelayFixture relay) : IClassFixture<RelayFixture>
         Temp.Until(() => chats.Count == 1);
         Assert.Equal(new[] { "move" }, inputs);
 
-        var link = host.StartSharing();
+        host.StartSharing();
         await using var watcher = await Viewer.Join(host.Id.Id, new { t = "join", name = "Bo", watch = host.WatchToken });
         await watcher.Next("accept");
         await watcher.Send(new { t = "input", k = "keydown", vk = 65 });
