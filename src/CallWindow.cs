@@ -2,8 +2,8 @@
  * Keeps at most one call window, held in a static field, and relays call signalling between the
  * call page in WebView2 and the helper's session. Messages from the session arrive through Deliver
  * and are queued until the page reports ready, then flushed in order. Call messages from the page
- * go back out through SendCallJson. A ring for a session with no matching window opens a new one,
- * and other messages for such a session are dropped. Closing sends an end signal unless the page
+ * go back out through SendCallJson. A ring for a session with no matching window opens a new one
+ * when no other call window is open, and other messages for such a session are dropped. Closing sends an end signal unless the page
  * itself asked to close, and it clears the static field.
  */
 using Microsoft.Web.WebView2.Core;
@@ -49,6 +49,8 @@ public class CallWindow : Window
     public static void Deliver(HostSession s, string json)
     {
         if (current != null && ReferenceEquals(current.session, s)) { current.Post(json); return; }
+        // Another session's call window is open: at most one window, so the ring is dropped.
+        if (current != null) return;
         // No window yet: a cold incoming ring opens one to hear the answer.
         try { using var d = JsonDocument.Parse(json); if (Json.Str(d.RootElement, "a") != "ring") return; }
         catch { return; }
@@ -138,6 +140,8 @@ public class CallWindow : Window
 
     void OnPage(object sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
+        // Only the portal's own call page may signal; a page reached by a link or redirect may not.
+        if (!e.Source.StartsWith("https://gallanex.example/", StringComparison.OrdinalIgnoreCase)) return;
         try
         {
             var json = e.WebMessageAsJson;

@@ -173,7 +173,8 @@ public partial class MainWindow : Window
         // Example: turning this on with a 5-character stored password saves Unattended=true but
         // leaves autostart off until SavePerm_Click succeeds.
         App.SetAutoStart(on && Host.Id.PermanentPassword.Length >= 8);
-        if (on && Host.Id.PermanentPassword.Length < 8) PermBox.Focus();
+        // Changed only queues the redraw, so Refresh shows the panel before the box takes focus.
+        if (on && Host.Id.PermanentPassword.Length < 8) { Refresh(); PermBox.Focus(); }
     }
 
     /// <summary>
