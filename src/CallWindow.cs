@@ -3,8 +3,8 @@
  * call page in WebView2 and the helper's session. Messages from the session arrive through Deliver
  * and are queued until the page reports ready, then flushed in order. Call messages from the page
  * go back out through SendCallJson. A ring for a session with no matching window opens a new one
- * when no other call window is open, and other messages for such a session are dropped. Closing sends an end signal unless the page
- * itself asked to close, and it clears the static field.
+ * when no other call window is open, and other messages for such a session are dropped. Closing
+ * sends an end signal unless the page itself asked to close, and it clears the static field.
  */
 using Microsoft.Web.WebView2.Core;
 using System;
@@ -77,9 +77,12 @@ public class CallWindow : Window
         // Only microphone and camera requests from pages under this origin are allowed; every
         // other request keeps its default state.
         if (e.PermissionKind is CoreWebView2PermissionKind.Microphone or CoreWebView2PermissionKind.Camera
-            && e.Uri.StartsWith("https://gallanex.example/", StringComparison.OrdinalIgnoreCase))
+            && FromPortal(e.Uri))
             e.State = CoreWebView2PermissionState.Allow;
     }
+
+    /// True for a page under the portal's origin; the viewer and call windows heed no other page.
+    public static bool FromPortal(string uri) => uri.StartsWith("https://gallanex.example/", StringComparison.OrdinalIgnoreCase);
 
     CallWindow(HostSession s, bool outgoing, bool video)
     {
@@ -141,7 +144,7 @@ public class CallWindow : Window
     void OnPage(object sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
         // Only the portal's own call page may signal; a page reached by a link or redirect may not.
-        if (!e.Source.StartsWith("https://gallanex.example/", StringComparison.OrdinalIgnoreCase)) return;
+        if (!FromPortal(e.Source)) return;
         try
         {
             var json = e.WebMessageAsJson;

@@ -80,7 +80,7 @@ public class ViewerWindow : Window
     void OnWebMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
         // Only the portal's own pages are answered; a page reached by a link or redirect is not.
-        if (!e.Source.StartsWith("https://gallanex.example/", StringComparison.OrdinalIgnoreCase)) return;
+        if (!CallWindow.FromPortal(e.Source)) return;
         try
         {
             using var doc = JsonDocument.Parse(e.WebMessageAsJson);
