@@ -47,25 +47,24 @@ public class TrustedHelpersWindow : Window
         list.Children.Clear();
         // The sort key is whichever of LastUsed and Added is later, so a helper added long ago but
         // used today sorts above one added yesterday and never used.
-        var names = App.Host.Id.Trusted.OrderByDescending(t => t.LastUsed > t.Added ? t.LastUsed : t.Added).ToList();
-        if (names.Count == 0)
+        var helpers = App.Host.Id.Trusted.OrderByDescending(t => t.LastUsed > t.Added ? t.LastUsed : t.Added).ToList();
+        if (helpers.Count == 0)
         {
             list.Children.Add(new TextBlock { Text = "Nobody yet. When someone helping you presses Save, you'll be asked first.",
                 FontSize = 14, Foreground = Ui.B("Muted"), TextWrapping = TextWrapping.Wrap });
             return;
         }
-        foreach (var t in names)
+        foreach (var t in helpers)
         {
             var row = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
             var remove = new Button { Content = "Remove", Style = Ui.S("Danger"), MinHeight = 34, Padding = new Thickness(14, 0, 14, 0) };
-            // The device id is copied into a local so the click handler removes by Dev; every
-            // saved entry sharing that Dev goes, not just this row's.
-            string dev = t.Dev;
+            // The click handler removes by Dev, so every saved entry sharing that Dev goes, not
+            // just this row's.
             remove.Click += (_, _) =>
             {
                 // Any answer other than Yes, including closing the box, leaves the list untouched.
                 if (MessageBox.Show(this, "Remove " + t.Name + "? They'll need your ID and password again next time.", "GallaNex", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-                App.Host.SaveIdentity(i => i.Trusted.RemoveAll(x => x.Dev == dev));
+                App.Host.SaveIdentity(i => i.Trusted.RemoveAll(x => x.Dev == t.Dev));
                 Fill();
             };
             DockPanel.SetDock(remove, Dock.Right);
