@@ -46,8 +46,8 @@ public class ControlBanner : Window
     private const int WS_EX_NOACTIVATE = 0x08000000;  // never takes focus: the host's keyboard/mouse stay on their app
     private const int WS_EX_TOOLWINDOW = 0x00000080;  // not in alt-tab / the taskbar
 
-    [DllImport("user32.dll", EntryPoint = "GetWindowLong")] private static extern int GetWindowLong(nint hwnd, int index);
-    [DllImport("user32.dll", EntryPoint = "SetWindowLong")] private static extern int SetWindowLong(nint hwnd, int index, int value);
+    [DllImport("user32.dll")] private static extern int GetWindowLong(nint hwnd, int index);
+    [DllImport("user32.dll")] private static extern int SetWindowLong(nint hwnd, int index, int value);
 
     /// <summary>
     /// The buttons act on this session: Stop ends it, Send file streams files into it, and chat

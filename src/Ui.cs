@@ -32,7 +32,7 @@ public class InputDialog : Window
     private InputDialog(Window owner, string title, string hint)
     {
         Owner = owner;
-        this.Title = "GallaNex";
+        Title = "GallaNex";
         Width = 520; SizeToContent = SizeToContent.Height; WindowStartupLocation = WindowStartupLocation.CenterOwner;
         ResizeMode = ResizeMode.NoResize;
         Background = Ui.B("Card"); Foreground = Ui.B("Text");
