@@ -111,7 +111,7 @@ public class CallWindow : Window
         {
             try
             {
-                var env = await CoreWebView2Environment.CreateAsync(userDataFolder: GallaNex.Core.AppPaths.WebViewDir);
+                var env = await CoreWebView2Environment.CreateAsync(userDataFolder: AppPaths.WebViewDir);
                 await web.EnsureCoreWebView2Async(env);
                 web.CoreWebView2.Settings.AreDevToolsEnabled = false;
                 web.CoreWebView2.Settings.IsStatusBarEnabled = false;

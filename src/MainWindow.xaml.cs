@@ -20,12 +20,12 @@ public partial class MainWindow : Window
     /// Set by ShowUpdate and read by Update_Click; it stays null until an update bar has been
     /// shown.
     /// </summary>
-    private GallaNex.Core.UpdateInfo? pendingUpdate;
+    private UpdateInfo? pendingUpdate;
     /// <summary>
     /// Limits the tray balloon to the first hide in this window's lifetime.
     /// </summary>
     private bool trayNoteShown;
-    private Core.HostService Host => App.Host;
+    private HostService Host => App.Host;
 
     public MainWindow()
     {
@@ -149,8 +149,8 @@ public partial class MainWindow : Window
         // error is shown.
         for (int i = 0; i < 3; i++)
         {
-            try { System.Windows.Clipboard.SetText(text); break; }
-            catch { System.Threading.Thread.Sleep(50); }
+            try { Clipboard.SetText(text); break; }
+            catch { Thread.Sleep(50); }
         }
     }
 
@@ -295,7 +295,7 @@ public partial class MainWindow : Window
 
     private void Buy_Click(object s, RoutedEventArgs e) => App.OpenUrl("https://deskassist.example/pricing.php");
 
-    public void ShowUpdate(GallaNex.Core.UpdateInfo info)
+    public void ShowUpdate(UpdateInfo info)
     {
         pendingUpdate = info;
         // Notes are appended after two spaces only when they are non-empty.

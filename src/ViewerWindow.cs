@@ -45,17 +45,17 @@ public class ViewerWindow : Window
             {
                 // Uses the same WebView2 user data folder as the call window, so both share one
                 // browser profile.
-                var env = await CoreWebView2Environment.CreateAsync(userDataFolder: GallaNex.Core.AppPaths.WebViewDir);
+                var env = await CoreWebView2Environment.CreateAsync(userDataFolder: AppPaths.WebViewDir);
                 await web.EnsureCoreWebView2Async(env);
                 web.CoreWebView2.Settings.AreDevToolsEnabled = false;
                 web.CoreWebView2.Settings.IsStatusBarEnabled = false;
                 web.CoreWebView2.Settings.AreBrowserAcceleratorKeysEnabled = false;
                 web.CoreWebView2.WebMessageReceived += OnWebMessage;
                 web.CoreWebView2.PermissionRequested += CallWindow.AllowCallDevices;
-                var license = GallaNex.Core.License.Load();
+                var license = License.Load();
                 // The pro flag and key are added only for a premium license; otherwise this part
                 // of the fragment is empty.
-                var pro = GallaNex.Core.License.IsPremium(license) ? "&pro=1&key=" + Uri.EscapeDataString(license.Key) : "";
+                var pro = License.IsPremium(license) ? "&pro=1&key=" + Uri.EscapeDataString(license.Key) : "";
                 var me = "&me=" + App.Host.Id.Id + "&tok=" + App.Host.Id.Token;
                 // Everything goes after '#', which browsers keep out of the HTTP request; the
                 // password and name are URL-escaped.

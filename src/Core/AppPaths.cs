@@ -21,8 +21,8 @@ public static class AppPaths
         {
             Directory.CreateDirectory(shared);
             // A real write, not just an existence check, proves the folder is usable.
-            string t = System.IO.Path.Combine(shared, ".write-test");
-            System.IO.File.WriteAllText(t, "ok"); System.IO.File.Delete(t);
+            string t = Path.Combine(shared, ".write-test");
+            File.WriteAllText(t, "ok"); File.Delete(t);
             return shared;
         }
         catch { /* shared folder not writable — fall back to per-user data */ }

@@ -93,10 +93,10 @@ public sealed class Capture : IDisposable
         {
             // Rows may be padded; copy row by row when the stride differs.
             if (data.Stride == stride)
-                System.Runtime.InteropServices.Marshal.Copy(data.Scan0, cur, 0, cur.Length);
+                Marshal.Copy(data.Scan0, cur, 0, cur.Length);
             else
                 for (int y = 0; y < Bounds.Height; y++)
-                    System.Runtime.InteropServices.Marshal.Copy(data.Scan0 + y * data.Stride, cur, y * stride, stride);
+                    Marshal.Copy(data.Scan0 + y * data.Stride, cur, y * stride, stride);
         }
         finally { bmp.UnlockBits(data); }
 
@@ -124,7 +124,7 @@ public sealed class Capture : IDisposable
         var output = new byte[changed.Count][];
         // On an 8-core machine this gives 7 workers, and never fewer than 1.
         var options = new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount - 1) };
-        System.Threading.Tasks.Parallel.For(0, changed.Count, options,
+        Parallel.For(0, changed.Count, options,
             i => output[i] = EncodeTile(frame, stride, changed[i], q));
         var frames = new List<(Rectangle, byte[])>(changed.Count);
         // Tiles whose encoding failed come back as null and are left out of the result.
